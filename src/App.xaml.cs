@@ -27,7 +27,8 @@ public partial class App : Application
         base.OnStartup(e);
         RegisterProtocol();
         // The window subscribes to the engine's notices in its constructor, before the engine
-        // starts, so neither the first snapshot nor a start failure is missed.
+        // starts, so neither the first snapshot nor a start failure is missed. It is shown once
+        // the engine runs: showing activates it, and its clipboard check asks the engine.
         var main = new MainWindow();
         EngineClient.Shared.Start();
         main.Show();

@@ -134,31 +134,27 @@ static class Prefs
 {
     static readonly JsonObject values = Store.Read("prefs.json");
 
-    static readonly Dictionary<string, JsonArray> choices = new()
-    {
-        ["youTubeQuality"] = Choices(("best", "最高画质"), ("1080", "1080p"), ("720", "720p"), ("480", "480p")),
-        ["afterDownload"] = Choices(("nothing", "什么都不做"), ("reveal", "在文件夹中显示"), ("open", "打开文件")),
-        ["cookieBrowser"] = Choices(("none", "不读取"), ("edge", "Edge 浏览器"), ("chrome", "Chrome 浏览器"), ("firefox", "Firefox 浏览器")),
-    };
+    /// <summary>Each choice pref, the name of its list, and the list; the first is the default.</summary>
+    static readonly (string Key, string List, JsonArray Items)[] choices =
+    [
+        ("youTubeQuality", "youTubeQualities", Choices(("best", "最高画质"), ("1080", "1080p"), ("720", "720p"), ("480", "480p"))),
+        ("afterDownload", "afterDownloadOptions", Choices(("nothing", "什么都不做"), ("reveal", "在文件夹中显示"), ("open", "打开文件"))),
+        ("cookieBrowser", "cookieBrowsers", Choices(("none", "不读取"), ("edge", "Edge 浏览器"), ("chrome", "Chrome 浏览器"), ("firefox", "Firefox 浏览器"))),
+    ];
 
-    static readonly Dictionary<string, string> listNames = new()
+    static JsonObject Defaults()
     {
-        ["youTubeQuality"] = "youTubeQualities",
-        ["afterDownload"] = "afterDownloadOptions",
-        ["cookieBrowser"] = "cookieBrowsers",
-    };
-
-    static JsonObject Defaults() => new()
-    {
-        ["downloadFolder"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), "Downloads", "RecDown"),
-        ["maxConcurrent"] = 3,
-        ["youTubeQuality"] = Json.Str(choices["youTubeQuality"][0], "id"),
-        ["askQuality"] = true,
-        ["afterDownload"] = Json.Str(choices["afterDownload"][0], "id"),
-        ["watchClipboard"] = true,
-        ["cookieBrowser"] = Json.Str(choices["cookieBrowser"][0], "id"),
-        ["autoUpdate"] = true,
-    };
+        var prefs = new JsonObject
+        {
+            ["downloadFolder"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), "Downloads", "RecDown"),
+            ["maxConcurrent"] = 3,
+            ["askQuality"] = true,
+            ["watchClipboard"] = true,
+            ["autoUpdate"] = true,
+        };
+        foreach (var c in choices) prefs[c.Key] = Json.Str(c.Items[0], "id");
+        return prefs;
+    }
 
     static JsonArray Choices(params (string Id, string Label)[] items)
         => [.. items.Select(c => (JsonNode)new JsonObject { ["id"] = c.Id, ["label"] = c.Label })];
@@ -172,7 +168,7 @@ static class Prefs
         var prefs = Defaults();
         foreach (var (key, value) in values)
             if (prefs.ContainsKey(key)) prefs[key] = value?.DeepClone();
-        foreach (var (key, list) in listNames) prefs[list] = choices[key].DeepClone();
+        foreach (var c in choices) prefs[c.List] = c.Items.DeepClone();
         return prefs;
     }
 
