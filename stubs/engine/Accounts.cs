@@ -48,7 +48,7 @@ static class Accounts
         foreach (var (id, login) in saved)
         {
             // The login page is the one of a task from that site, else the site's https address.
-            var link = Downloads.All.Select(t => t.Link).FirstOrDefault(l => Account(l)?["id"]?.GetValue<string>() == id) ?? $"https://{id}/";
+            var link = Downloads.All.Select(t => t.Link).FirstOrDefault(l => Uri.TryCreate(l, UriKind.Absolute, out var uri) && IdOf(uri) == id) ?? $"https://{id}/";
             logins.Add(new JsonObject
             {
                 ["id"] = id,

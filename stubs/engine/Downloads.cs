@@ -176,10 +176,11 @@ static class Downloads
     public static void Pump()
     {
         var running = tasks.Count(t => t.Worker != null);
+        var max = Prefs.MaxConcurrent;
         // A task whose last worker is still letting go of its .part file waits for that worker.
         foreach (var t in Enumerable.Reverse(tasks).Where(t => t.Status == "queued" && t.Worker == null).ToList())
         {
-            if (running++ >= Prefs.MaxConcurrent) break;
+            if (running++ >= max) break;
             t.Status = "resolving";
             t.Worker = new CancellationTokenSource();
             var token = t.Worker.Token;
