@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
@@ -22,9 +24,24 @@ public partial class App : Application
     public static string VersionDisplay =>
         "RecDown " + (Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "");
 
+    // One app per user: two engines on one data folder would overwrite each other's files, so a
+    // second start hands its text to the first over this pipe and exits before any engine starts.
+    static readonly string instanceName = "RecDown-" + Environment.UserName;
+    static Mutex? instance;
+
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Started by the bookmarklet as recdown://add?text=<page address>.
+        var link = e.Args.FirstOrDefault(a => a.StartsWith("recdown:", StringComparison.OrdinalIgnoreCase));
+        var text = link != null && Uri.TryCreate(link, UriKind.Absolute, out var uri) ? HttpUtility.ParseQueryString(uri.Query)["text"] : null;
+        instance = new Mutex(true, instanceName, out var first);
+        if (!first)
+        {
+            HandOver(text);
+            Shutdown();
+            return;
+        }
         RegisterProtocol();
         // The window subscribes to the engine's notices in its constructor, before the engine
         // starts, so neither the first snapshot nor a start failure is missed. It is shown once
@@ -32,11 +49,8 @@ public partial class App : Application
         var main = new MainWindow();
         EngineClient.Shared.Start();
         main.Show();
-        // Started by the bookmarklet as recdown://add?text=<page address>.
-        var link = e.Args.FirstOrDefault(a => a.StartsWith("recdown:", StringComparison.OrdinalIgnoreCase));
-        if (link != null && Uri.TryCreate(link, UriKind.Absolute, out var uri) &&
-            HttpUtility.ParseQueryString(uri.Query)["text"] is { Length: > 0 } text)
-            main.Downloads.Submit(text);
+        Listen(main);
+        if (!string.IsNullOrEmpty(text)) main.Downloads.Submit(text);
 
         try { Prefs = await EngineClient.Shared.Call("prefs"); }
         catch (Exception error) { Log.Write("读取设置失败：" + error.Message); }
@@ -49,6 +63,41 @@ public partial class App : Application
         // Stop awaits the engine's reply, which must not need this (blocked) UI thread.
         Task.Run(EngineClient.Shared.Stop).Wait();
         base.OnExit(e);
+    }
+
+    /// <summary>Sends this start's text (empty when it has none) to the running app.</summary>
+    static void HandOver(string? text)
+    {
+        try
+        {
+            using var pipe = new NamedPipeClientStream(".", instanceName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+            // The running app may still be starting and not listening yet.
+            pipe.Connect(5000);
+            // This start was just opened by the user, so it may hand the foreground on.
+            Native.AllowSetForegroundWindow(-1);
+            using var writer = new StreamWriter(pipe);
+            writer.Write(text ?? "");
+        }
+        catch (Exception error) { Log.Write("交给已打开的 RecDown 失败：" + error.Message); }
+    }
+
+    /// <summary>Takes each later start's text: brings the window to the front and submits it.</summary>
+    static async void Listen(MainWindow main)
+    {
+        try
+        {
+            while (true)
+            {
+                await using var pipe = new NamedPipeServerStream(instanceName, PipeDirection.In, 1,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                await pipe.WaitForConnectionAsync();
+                var text = await new StreamReader(pipe).ReadToEndAsync();
+                if (main.WindowState == WindowState.Minimized) main.WindowState = WindowState.Normal;
+                main.Activate();
+                if (text.Length > 0) main.Downloads.Submit(text);
+            }
+        }
+        catch (Exception error) { Log.Write("接收第二次启动的链接失败：" + error.Message); }
     }
 
     /// <summary>recdown:// opens this exe with the address as its argument; written at every start
