@@ -69,6 +69,7 @@ static class Accounts
     {
         if (id.Length == 0) throw new EngineError("不知道这是哪个网站的登录");
         saved[id] = new JsonObject { ["cookies"] = cookies.DeepClone(), ["savedAt"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
+        Downloads.AskLockedAgain(id);
         return Changed();
     }
 

@@ -1,12 +1,23 @@
 // Stand-in for the RecDown download engine: the download tasks. Each link is fetched as it is with
-// HttpClient; there is no site parsing and no quality choice.
+// HttpClient; there is no site parsing. A link that answers an HLS master playlist offers its
+// variants as the qualities to choose from, and the one taken is downloaded segment by segment.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 namespace RecDown.Engine;
+
+/// <summary>One quality of a master playlist; Segments is null while the site withholds it.</summary>
+sealed record Variant(int Height, string Url, List<string>? Segments);
+
+/// <summary>A failure found anywhere in a transfer, to be shown on its task.</summary>
+sealed class TaskFailure((string Kind, string Title, string Hint, string Detail) failure) : Exception(failure.Detail)
+{
+    public (string Kind, string Title, string Hint, string Detail) Failure { get; } = failure;
+}
 
 sealed class DownloadTask(string id, string link)
 {
@@ -18,11 +29,23 @@ sealed class DownloadTask(string id, string link)
     public double Speed;
     public double? Remaining;
     public JsonObject? Failure;
+    /// <summary>The qualities of a master playlist, null for a plain file; Name is the file it becomes.</summary>
+    public List<Variant>? Variants;
+    public Variant? Chosen;
+    public string? Name;
+    public bool ChoiceHeld;
+    public long? ChoiceDeadline;
+    /// <summary>The pieces (the chosen variant's segments, or the one plain file) written whole into the .part.</summary>
+    public int PiecesDone;
+    public long DoneBytes;
     public long CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
     /// <summary>Set while a transfer runs, and cleared only when its worker has let go of the .part file.</summary>
     public CancellationTokenSource? Worker;
 
     public string Site => Uri.TryCreate(Link, UriKind.Absolute, out var uri) ? uri.Host : "";
+
+    /// <summary>The highest quality the site lets through.</summary>
+    public int? DefaultHeight => Variants?.Where(v => v.Segments != null).Max(v => (int?)v.Height);
 
     public JsonObject ToJson()
     {
@@ -37,12 +60,28 @@ sealed class DownloadTask(string id, string link)
             ["totalBytes"] = Total,
             ["bytesPerSecond"] = Speed,
             ["createdAt"] = CreatedAt,
-            ["choiceHeld"] = false,
+            ["choiceHeld"] = ChoiceHeld,
         };
         // Unknown values are left out rather than sent as zero or empty.
         if (Title != null) o["displayTitle"] = Title;
         if (File != null) o["file"] = File;
         if (Total > 0) o["fraction"] = Math.Min(1, (double)Received / Total);
+        // The size of a variant is only known once all of it is in, so its segments count instead.
+        else if (Chosen?.Segments is { Count: > 0 } segments) o["fraction"] = (double)PiecesDone / segments.Count;
+        if (Variants != null)
+        {
+            var info = new JsonObject
+            {
+                ["options"] = new JsonArray([.. Variants.Where(v => v.Segments != null).OrderByDescending(v => v.Height)
+                    .Select(v => (JsonNode)new JsonObject { ["height"] = v.Height, ["label"] = $"{v.Height}p" })]),
+                ["locked"] = new JsonArray([.. Variants.Where(v => v.Segments == null)
+                    .Select(v => (JsonNode)new JsonObject { ["name"] = $"{v.Height}p", ["reason"] = "login" })]),
+            };
+            if (DefaultHeight is { } height) info["defaultHeight"] = height;
+            o["info"] = info;
+        }
+        if (Chosen != null) o["chosenHeight"] = Chosen.Height;
+        if (ChoiceDeadline is { } deadline) o["choiceDeadline"] = deadline;
         if (Remaining is { } left) o["remainingSeconds"] = left;
         if (Message != null) o["message"] = Message;
         if (Failure != null) o["failure"] = Failure.DeepClone();
@@ -65,11 +104,18 @@ static class Downloads
     public static void Start()
     {
         lock (Program.Gate) Changed();
-        // Progress is sent about twice a second while anything transfers.
+        // Progress is sent about twice a second while anything transfers; a choice whose deadline
+        // has passed takes the default.
         ticker = new Timer(_ =>
         {
             lock (Program.Gate)
-                if (tasks.Any(t => t.Status is "resolving" or "downloading")) Changed();
+            {
+                var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                var due = tasks.Where(t => t.Status == "choosing" && !t.ChoiceHeld && t.ChoiceDeadline <= now).ToList();
+                foreach (var t in due) Take(t, t.DefaultHeight!.Value);
+                if (due.Count > 0) Pump();
+                if (due.Count > 0 || tasks.Any(t => t.Status is "resolving" or "downloading")) Changed();
+            }
         }, null, 500, 500);
     }
 
@@ -114,19 +160,19 @@ static class Downloads
         return [];
     }
 
-    public static JsonObject Act(string method, string id)
+    public static JsonObject Act(string method, string id, int height)
     {
         var t = tasks.FirstOrDefault(x => x.Id == id) ?? throw new EngineError("找不到这个任务");
         switch (method)
         {
-            case "pause" when t.Status is "queued" or "resolving" or "downloading":
+            case "pause" when t.Status is "queued" or "resolving" or "choosing" or "downloading":
                 t.Status = "paused";
                 t.Worker?.Cancel();
                 break;
             case "resume" when t.Status == "paused":
                 t.Status = "queued";
                 break;
-            case "cancel" when t.Status is "queued" or "resolving" or "downloading" or "paused":
+            case "cancel" when t.Status is "queued" or "resolving" or "choosing" or "downloading" or "paused":
                 t.Status = "cancelled";
                 t.Received = t.Total = 0;
                 t.Worker?.Cancel();
@@ -135,8 +181,14 @@ static class Downloads
             case "retry" when t.Status is "failed" or "cancelled" || t.Status == "finished" && !System.IO.File.Exists(t.File):
                 t.Status = "queued";
                 t.Received = t.Total = 0;
-                t.File = t.Title = t.Message = null;
+                t.File = t.Title = t.Message = t.Name = null;
                 t.Failure = null;
+                t.Variants = null;
+                t.Chosen = null;
+                t.ChoiceHeld = false;
+                t.ChoiceDeadline = null;
+                t.PiecesDone = 0;
+                t.DoneBytes = 0;
                 break;
             case "remove":
                 tasks.Remove(t);
@@ -144,9 +196,14 @@ static class Downloads
                 t.Worker?.Cancel();
                 if (t.Worker == null) DeletePart(t);
                 break;
-            // The stand-in reads no quality lists, so no task ever waits for a choice.
+            case "hold" when t.Status == "choosing":
+                t.ChoiceHeld = true;
+                break;
+            case "choose" when t.Status == "choosing":
+                Take(t, height);
+                break;
             case "hold" or "choose":
-                throw new EngineError("这个任务不需要选画质");
+                throw new EngineError("这个任务现在不用选画质");
             default:
                 throw new EngineError("这个任务现在不能这样做");
         }
@@ -159,7 +216,7 @@ static class Downloads
     {
         foreach (var t in tasks.ToList())
         {
-            if (method == "pauseAll" && t.Status is "queued" or "resolving" or "downloading")
+            if (method == "pauseAll" && t.Status is "queued" or "resolving" or "choosing" or "downloading")
             {
                 t.Status = "paused";
                 t.Worker?.Cancel();
@@ -188,60 +245,32 @@ static class Downloads
         }
     }
 
+    /// <summary>
+    /// Writes the task's pieces into its .part, going on from where a pause left it, then moves the
+    /// .part to its file. A link that turns out to be a master playlist is resolved instead.
+    /// </summary>
     static async Task Transfer(DownloadTask t, CancellationToken token)
     {
         FileStream? part = null;
         try
         {
-            string folder, link = t.Link;
-            string? cookie;
-            long offset;
+            string folder;
+            string? name;
+            List<string> pieces;
             lock (Program.Gate)
             {
                 folder = Prefs.DownloadFolder;
-                cookie = Accounts.CookieHeader(link);
                 t.Part ??= Path.Combine(folder, $".recdown-{t.Id}.part");
-                offset = System.IO.File.Exists(t.Part) ? t.Received : 0;
+                // Without its .part a task starts over.
+                if (!System.IO.File.Exists(t.Part)) t.Received = t.DoneBytes = t.PiecesDone = 0;
+                pieces = t.Chosen?.Segments ?? [t.Link];
+                name = t.Chosen != null ? t.Name : null;
             }
-            using var request = new HttpRequestMessage(HttpMethod.Get, link);
-            if (cookie != null) request.Headers.TryAddWithoutValidation("Cookie", cookie);
-            if (offset > 0) request.Headers.Range = new RangeHeaderValue(offset, null);
-            using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
-            if (!response.IsSuccessStatusCode)
-            {
-                lock (Program.Gate) if (!token.IsCancellationRequested) Fail(t, HttpFailure(response.StatusCode, t.Site));
-                return;
-            }
-            if (response.Content.Headers.ContentType?.MediaType == "text/html")
-            {
-                lock (Program.Gate)
-                    if (!token.IsCancellationRequested)
-                        Fail(t, ("unsupported", "这是一个网页，不是视频文件", "复制视频文件本身的地址再试", "服务器返回的是 text/html"));
-                return;
-            }
-            // A server that ignores the range sends the whole file again, so it is written anew.
-            if (response.StatusCode != HttpStatusCode.PartialContent) offset = 0;
-            var name = FileNameOf(response, link);
-            Directory.CreateDirectory(Path.GetDirectoryName(t.Part)!);
-            part = new FileStream(t.Part, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write);
-            lock (Program.Gate)
-            {
-                if (token.IsCancellationRequested) return;
-                t.Status = "downloading";
-                t.Received = offset;
-                t.Total = response.Content.Headers.ContentLength is { } length ? offset + length : 0;
-                t.Title = Path.GetFileNameWithoutExtension(name);
-                Changed();
-            }
-
-            await using var body = await response.Content.ReadAsStreamAsync(token);
             var buffer = new byte[81920];
             var clock = Stopwatch.StartNew();
             long window = 0;
-            int n;
-            while ((n = await body.ReadAsync(buffer, token)) > 0)
+            void Count(int n)
             {
-                await part.WriteAsync(buffer.AsMemory(0, n), token);
                 lock (Program.Gate)
                 {
                     t.Received += n;
@@ -256,13 +285,69 @@ static class Downloads
                     }
                 }
             }
-            await part.DisposeAsync();
+            for (var i = t.PiecesDone; i < pieces.Count; i++)
+            {
+                using var response = await Get(pieces[i], t.Received - t.DoneBytes, token);
+                if (!response.IsSuccessStatusCode) throw new TaskFailure(HttpFailure(response.StatusCode, t.Site));
+                await using var body = await response.Content.ReadAsStreamAsync(token);
+                var head = Array.Empty<byte>();
+                if (name == null)
+                {
+                    if (response.Content.Headers.ContentType?.MediaType == "text/html")
+                        throw new TaskFailure(("unsupported", "这是一个网页，不是视频文件", "复制视频文件本身的地址再试", "服务器返回的是 text/html"));
+                    if (t.Received == 0)
+                    {
+                        (var master, head) = await Sniff(response, body, token);
+                        if (master != null)
+                        {
+                            var source = response.RequestMessage?.RequestUri ?? new Uri(t.Link);
+                            await Resolve(t, master, source, Path.ChangeExtension(FileNameOf(response, t.Link), ".ts"), token);
+                            return;
+                        }
+                    }
+                    name = FileNameOf(response, t.Link);
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(t.Part)!);
+                part ??= new FileStream(t.Part, FileMode.OpenOrCreate, FileAccess.Write);
+                lock (Program.Gate)
+                {
+                    if (token.IsCancellationRequested) return;
+                    // A server that ignores the range sends the whole piece again, so it is written anew.
+                    if (response.StatusCode != HttpStatusCode.PartialContent) t.Received = t.DoneBytes;
+                    if (t.Chosen == null)
+                        t.Total = response.Content.Headers.ContentLength is { } length ? t.Received + length : 0;
+                    if (t.Status != "downloading")
+                    {
+                        t.Status = "downloading";
+                        t.Title ??= Path.GetFileNameWithoutExtension(name);
+                        Changed();
+                    }
+                }
+                // Bytes past the count were written by a transfer stopped mid-write.
+                part.SetLength(t.Received);
+                part.Position = t.Received;
+
+                await part.WriteAsync(head, token);
+                Count(head.Length);
+                int n;
+                while ((n = await body.ReadAsync(buffer, token)) > 0)
+                {
+                    await part.WriteAsync(buffer.AsMemory(0, n), token);
+                    Count(n);
+                }
+                lock (Program.Gate)
+                {
+                    t.DoneBytes = t.Received;
+                    t.PiecesDone = i + 1;
+                }
+            }
+            await part!.DisposeAsync();
             part = null;
 
             lock (Program.Gate)
             {
                 if (token.IsCancellationRequested) return;
-                var target = FreeName(folder, name);
+                var target = FreeName(folder, name!);
                 Directory.CreateDirectory(folder);
                 System.IO.File.Move(t.Part, target);
                 t.Status = "finished";
@@ -271,9 +356,15 @@ static class Downloads
                 t.Part = null;
                 t.Total = t.Received;
                 Library.Record(t);
+                AfterDownload(target);
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+        catch (TaskFailure e)
+        {
+            lock (Program.Gate)
+                if (!token.IsCancellationRequested) Fail(t, e.Failure);
+        }
         catch (HttpRequestException e)
         {
             lock (Program.Gate)
@@ -300,6 +391,127 @@ static class Downloads
                 Changed();
             }
         }
+    }
+
+    /// <summary>A GET with the saved cookies of the address's site, from offset on when that is above 0.</summary>
+    static async Task<HttpResponseMessage> Get(string url, long offset, CancellationToken token)
+    {
+        string? cookie;
+        lock (Program.Gate) cookie = Accounts.CookieHeader(url);
+        using var request = new HttpRequestMessage(HttpMethod.Get, url);
+        if (cookie != null) request.Headers.TryAddWithoutValidation("Cookie", cookie);
+        if (offset > 0) request.Headers.Range = new RangeHeaderValue(offset, null);
+        return await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+    }
+
+    /// <summary>
+    /// The text of the answer when it is an HLS master playlist, else null; and the bytes read to
+    /// tell, which the caller writes first. A playlist is known by its content type, a .m3u8 path
+    /// or its first line, and is a master when it lists variants.
+    /// </summary>
+    static async Task<(string? Master, byte[] Head)> Sniff(HttpResponseMessage response, Stream body, CancellationToken token)
+    {
+        var read = new MemoryStream();
+        var first = new byte[7];
+        read.Write(first, 0, await body.ReadAtLeastAsync(first, first.Length, false, token));
+        var type = response.Content.Headers.ContentType?.MediaType?.ToLowerInvariant();
+        var path = response.RequestMessage?.RequestUri?.AbsolutePath ?? "";
+        if (type is "application/vnd.apple.mpegurl" or "application/x-mpegurl"
+            || path.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase) || read.ToArray().AsSpan().SequenceEqual("#EXTM3U"u8))
+        {
+            await body.CopyToAsync(read, token);
+            var text = Encoding.UTF8.GetString(read.ToArray());
+            if (text.Contains("#EXT-X-STREAM-INF")) return (text, []);
+        }
+        return (null, read.ToArray());
+    }
+
+    /// <summary>Asks each variant of the master playlist for its segments, then offers the qualities.</summary>
+    static async Task Resolve(DownloadTask t, string master, Uri source, string name, CancellationToken token)
+    {
+        var variants = new List<Variant>();
+        var lines = master.Split('\n').Select(l => l.Trim()).ToArray();
+        for (var i = 0; i < lines.Length; i++)
+        {
+            // A variant with no RESOLUTION (audio only) has no height to offer.
+            if (!lines[i].StartsWith("#EXT-X-STREAM-INF:") || Regex.Match(lines[i], @"RESOLUTION=\d+x(\d+)") is not { Success: true } size) continue;
+            var uri = lines.Skip(i + 1).FirstOrDefault(l => l.Length > 0 && !l.StartsWith('#'));
+            if (uri != null) variants.Add(await Probe(int.Parse(size.Groups[1].Value), new Uri(source, uri).AbsoluteUri, token));
+        }
+        lock (Program.Gate)
+        {
+            if (token.IsCancellationRequested) return;
+            t.Variants = [.. variants.DistinctBy(v => v.Height)];
+            t.Name = name;
+            t.Title = Path.GetFileNameWithoutExtension(name);
+            if (t.DefaultHeight is not { } height) Fail(t, HttpFailure(HttpStatusCode.Forbidden, t.Site));
+            else if (Json.Bool(Prefs.Get(), "askQuality"))
+            {
+                t.Status = "choosing";
+                t.ChoiceDeadline = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 10;
+            }
+            else Take(t, height);
+        }
+    }
+
+    /// <summary>A variant with the segments of its media playlist, or with none when the site answers 401 or 403.</summary>
+    static async Task<Variant> Probe(int height, string url, CancellationToken token)
+    {
+        using var response = await Get(url, 0, token);
+        if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) return new(height, url, null);
+        if (!response.IsSuccessStatusCode) throw new TaskFailure(HttpFailure(response.StatusCode, new Uri(url).Host));
+        var source = response.RequestMessage?.RequestUri ?? new Uri(url);
+        var lines = (await response.Content.ReadAsStringAsync(token)).Split('\n').Select(l => l.Trim());
+        return new(height, url, [.. lines.Where(l => l.Length > 0 && !l.StartsWith('#')).Select(l => new Uri(source, l).AbsoluteUri)]);
+    }
+
+    /// <summary>Takes one of the open qualities; the task then waits for a transfer slot.</summary>
+    static void Take(DownloadTask t, int height)
+    {
+        t.Chosen = t.Variants?.FirstOrDefault(v => v.Height == height && v.Segments != null) ?? throw new EngineError("没有这个画质");
+        t.Status = "queued";
+        t.ChoiceDeadline = null;
+    }
+
+    /// <summary>After a login, the choosing tasks of that site ask their locked qualities again.</summary>
+    public static void AskLockedAgain(string account)
+    {
+        foreach (var t in tasks.Where(t => t.Status == "choosing" && Json.Str(Accounts.Account(t.Link), "id") == account))
+        {
+            var variants = t.Variants!;
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    var asked = new List<Variant>();
+                    foreach (var v in variants) asked.Add(v.Segments != null ? v : await Probe(v.Height, v.Url, CancellationToken.None));
+                    lock (Program.Gate)
+                    {
+                        // A task paused, retried or already started meanwhile keeps what it has.
+                        if (t.Status != "choosing" || t.Variants != variants) return;
+                        t.Variants = asked;
+                        Changed();
+                    }
+                }
+                catch (Exception e) { Console.Error.WriteLine("重新读取画质失败：" + e.Message); }
+            });
+        }
+    }
+
+    /// <summary>The afterDownload pref: open the file, or show it in the file manager.</summary>
+    static void AfterDownload(string file)
+    {
+        var after = Json.Str(Prefs.Get(), "afterDownload");
+        try
+        {
+            if (after == "open") Process.Start(new ProcessStartInfo(file) { UseShellExecute = true })?.Dispose();
+            // Only explorer can show the file selected; elsewhere its folder is opened.
+            else if (after == "reveal")
+                Process.Start(OperatingSystem.IsWindows()
+                    ? new ProcessStartInfo("explorer.exe", $"/select,\"{file}\"")
+                    : new ProcessStartInfo(Path.GetDirectoryName(file)!) { UseShellExecute = true })?.Dispose();
+        }
+        catch (Exception e) { Console.Error.WriteLine("下载完成后的操作失败：" + e.Message); }
     }
 
     static void Fail(DownloadTask t, (string Kind, string Title, string Hint, string Detail) failure)

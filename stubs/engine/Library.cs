@@ -8,7 +8,7 @@ namespace RecDown.Engine;
 
 static class Library
 {
-    static readonly string[] videoTypes = [".mp4", ".mkv", ".webm", ".mov", ".avi", ".m4v", ".flv"];
+    static readonly string[] videoTypes = [".mp4", ".mkv", ".webm", ".mov", ".avi", ".m4v", ".flv", ".ts"];
     static readonly string[] audioTypes = [".mp3", ".m4a", ".aac", ".wav", ".flac", ".ogg", ".opus"];
 
     /// <summary>library.json: index (file name → title, link, site, addedAt) and hidden file names.</summary>
@@ -96,7 +96,7 @@ static class Library
                 ["addedAt"] = known != null ? Json.Long(known, "addedAt") : new DateTimeOffset(file.LastWriteTimeUtc).ToUnixTimeSeconds(),
                 ["folder"] = folder.FullName,
                 ["transcripts"] = new JsonArray([.. files
-                    .Where(f => f.Extension.ToLowerInvariant() is ".srt" or ".vtt" && f.Name.StartsWith(baseName, StringComparison.OrdinalIgnoreCase))
+                    .Where(f => f.Extension.ToLowerInvariant() is ".srt" or ".vtt" && f.Name.StartsWith(baseName + ".", StringComparison.OrdinalIgnoreCase))
                     .Select(f => (JsonNode)f.FullName)]),
             };
             // Files this engine did not download have no link or site.

@@ -75,7 +75,7 @@ static class Program
         "add" => Downloads.Add(Json.Str(p, "text")),
         "clipboard" => Downloads.Clipboard(Json.Str(p, "text")),
         "dismissClipboard" => Downloads.Dismiss(Json.Arr(p, "links").Select(l => l!.GetValue<string>())),
-        "pause" or "resume" or "cancel" or "retry" or "hold" or "remove" or "choose" => Downloads.Act(method, Json.Str(p, "id")),
+        "pause" or "resume" or "cancel" or "retry" or "hold" or "remove" or "choose" => Downloads.Act(method, Json.Str(p, "id"), (int)Json.Num(p, "height")),
         "pauseAll" or "resumeAll" or "clearFinished" => Downloads.ActAll(method),
         "library" => Library.List(Json.Str(p, "search"), Json.Str(p, "kind", "all")),
         "libraryHide" => Library.Hide(Json.Str(p, "id")),
