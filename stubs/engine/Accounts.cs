@@ -11,6 +11,9 @@ static class Accounts
 
     static string IdOf(Uri uri) => uri.Host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? uri.Host[4..] : uri.Host;
 
+    /// <summary>The account id of a link; null when it is no absolute address.</summary>
+    public static string? IdOf(string link) => Uri.TryCreate(link, UriKind.Absolute, out var uri) ? IdOf(uri) : null;
+
     /// <summary>The account of an http(s) address: the host without www.; null for anything else.</summary>
     public static JsonObject? Account(string url)
     {
@@ -37,8 +40,8 @@ static class Accounts
     /// <summary>The Cookie header of the saved login for the link's host, if there is one.</summary>
     public static string? CookieHeader(string link)
     {
-        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri)) return null;
-        var pairs = LiveCookies(IdOf(uri)).Select(c => Json.Str(c, "name") + "=" + Json.Str(c, "value")).ToList();
+        if (IdOf(link) is not { } id) return null;
+        var pairs = LiveCookies(id).Select(c => Json.Str(c, "name") + "=" + Json.Str(c, "value")).ToList();
         return pairs.Count > 0 ? string.Join("; ", pairs) : null;
     }
 
@@ -48,7 +51,7 @@ static class Accounts
         foreach (var (id, login) in saved)
         {
             // The login page is the one of a task from that site, else the site's https address.
-            var link = Downloads.All.Select(t => t.Link).FirstOrDefault(l => Uri.TryCreate(l, UriKind.Absolute, out var uri) && IdOf(uri) == id) ?? $"https://{id}/";
+            var link = Downloads.All.Select(t => t.Link).FirstOrDefault(l => IdOf(l) == id) ?? $"https://{id}/";
             logins.Add(new JsonObject
             {
                 ["id"] = id,

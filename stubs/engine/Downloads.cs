@@ -165,14 +165,14 @@ static class Downloads
         var t = tasks.FirstOrDefault(x => x.Id == id) ?? throw new EngineError("找不到这个任务");
         switch (method)
         {
-            case "pause" when t.Status is "queued" or "resolving" or "choosing" or "downloading":
+            case "pause" when Pausable(t):
                 t.Status = "paused";
                 t.Worker?.Cancel();
                 break;
             case "resume" when t.Status == "paused":
                 t.Status = "queued";
                 break;
-            case "cancel" when t.Status is "queued" or "resolving" or "choosing" or "downloading" or "paused":
+            case "cancel" when Pausable(t) || t.Status == "paused":
                 t.Status = "cancelled";
                 t.Received = t.Total = 0;
                 t.Worker?.Cancel();
@@ -212,11 +212,13 @@ static class Downloads
         return [];
     }
 
+    static bool Pausable(DownloadTask t) => t.Status is "queued" or "resolving" or "choosing" or "downloading";
+
     public static JsonObject ActAll(string method)
     {
         foreach (var t in tasks.ToList())
         {
-            if (method == "pauseAll" && t.Status is "queued" or "resolving" or "choosing" or "downloading")
+            if (method == "pauseAll" && Pausable(t))
             {
                 t.Status = "paused";
                 t.Worker?.Cancel();
@@ -307,8 +309,11 @@ static class Downloads
                     }
                     name = FileNameOf(response, t.Link);
                 }
-                Directory.CreateDirectory(Path.GetDirectoryName(t.Part)!);
-                part ??= new FileStream(t.Part, FileMode.OpenOrCreate, FileAccess.Write);
+                if (part == null)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(t.Part)!);
+                    part = new FileStream(t.Part, FileMode.OpenOrCreate, FileAccess.Write);
+                }
                 lock (Program.Gate)
                 {
                     if (token.IsCancellationRequested) return;
@@ -411,19 +416,21 @@ static class Downloads
     /// </summary>
     static async Task<(string? Master, byte[] Head)> Sniff(HttpResponseMessage response, Stream body, CancellationToken token)
     {
-        var read = new MemoryStream();
         var first = new byte[7];
-        read.Write(first, 0, await body.ReadAtLeastAsync(first, first.Length, false, token));
+        var head = first[..await body.ReadAtLeastAsync(first, first.Length, false, token)];
         var type = response.Content.Headers.ContentType?.MediaType?.ToLowerInvariant();
         var path = response.RequestMessage?.RequestUri?.AbsolutePath ?? "";
         if (type is "application/vnd.apple.mpegurl" or "application/x-mpegurl"
-            || path.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase) || read.ToArray().AsSpan().SequenceEqual("#EXTM3U"u8))
+            || path.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase) || head.AsSpan().SequenceEqual("#EXTM3U"u8))
         {
+            var read = new MemoryStream();
+            read.Write(head);
             await body.CopyToAsync(read, token);
-            var text = Encoding.UTF8.GetString(read.ToArray());
+            head = read.ToArray();
+            var text = Encoding.UTF8.GetString(head);
             if (text.Contains("#EXT-X-STREAM-INF")) return (text, []);
         }
-        return (null, read.ToArray());
+        return (null, head);
     }
 
     /// <summary>Asks each variant of the master playlist for its segments, then offers the qualities.</summary>
@@ -476,7 +483,7 @@ static class Downloads
     /// <summary>After a login, the choosing tasks of that site ask their locked qualities again.</summary>
     public static void AskLockedAgain(string account)
     {
-        foreach (var t in tasks.Where(t => t.Status == "choosing" && Json.Str(Accounts.Account(t.Link), "id") == account))
+        foreach (var t in tasks.Where(t => t.Status == "choosing" && Accounts.IdOf(t.Link) == account))
         {
             var variants = t.Variants!;
             _ = Task.Run(async () =>
