@@ -156,6 +156,10 @@ public partial class LibraryView : UserControl
             TranscriptList.ItemsSource = entry.TranscriptFiles.ToList();
             NoTranscript.Visibility = entry.HasTranscripts ? Visibility.Collapsed : Visibility.Visible;
             FillInfo(entry);
+            // The previous item's cues go at once, so none of them seeks this file while the
+            // new ones load.
+            CueList.ItemsSource = null;
+            CueSummary.Visibility = Visibility.Collapsed;
             shownQuery = null;
         }
         // Cues reload only when the query changed since they were last loaded for this item.
@@ -236,7 +240,12 @@ public partial class LibraryView : UserControl
                 : $"「{query}」出现 {found.Count} 次，点一下跳过去";
             CueSummary.Visibility = Visibility.Visible;
         }
-        catch (Exception e) { Log.Write("读台词失败：" + e.Message); }
+        catch (Exception e)
+        {
+            Log.Write("读台词失败：" + e.Message);
+            // A failed load counts as not loaded, so the next ShowDetail tries again.
+            if (query == Query && shownId == entry.Id) shownQuery = null;
+        }
     }
 
     private void OpenDetailLink(object sender, RoutedEventArgs e)
