@@ -283,7 +283,7 @@ namespace RecDown
         {
             // Walks up the visual tree to the first element whose DataContext is a row VM; returns
             // null at the root.
-            for (var current = element; current != null; current = System.Windows.Media.VisualTreeHelper.GetParent(current))
+            for (var current = element; current != null; current = VisualTreeHelper.GetParent(current))
                 if (current is FrameworkElement { DataContext: DownloadItemVM vm }) return vm;
             return null;
         }
@@ -319,7 +319,7 @@ namespace RecDown
             if (ItemOf(sender) is { FileExists: true, File: { } f }) Shell.Open(f);
         }
 
-        private void RowMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs e)
+        private void RowMenuOpening(object sender, ContextMenuEventArgs e)
         {
             if (sender is not FrameworkElement { ContextMenu: { } menu } el) return;
             if (ItemOf(el) is not { } item) return;
