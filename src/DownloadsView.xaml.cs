@@ -118,10 +118,7 @@ namespace RecDown
         {
             try
             {
-                var r = await EngineClient.Shared.Call("add", new
-                {
-                    text,
-                }, 60);
+                var r = await EngineClient.Shared.Call("add", new { text });
                 var added = (int)Json.Num(r, "added");
                 // The input is cleared when the engine recognized a link even if nothing was
                 // added, so a link that was recognized but not added doesn't leave the text in the
@@ -182,7 +179,7 @@ namespace RecDown
 
             try
             {
-                var r = await EngineClient.Shared.Call("clipboard", new { text }, 60);
+                var r = await EngineClient.Shared.Call("clipboard", new { text });
                 // The engine decides which parts of the text are video links. An empty array hides
                 // the card.
                 this.clipboardLinks = Json.Arr(r, "links").Select(l => l.GetValue<string>()).ToList();
@@ -237,12 +234,12 @@ namespace RecDown
 
         // ------------------------------------------------------------------ folder row
 
-        private void PauseAll(object sender, RoutedEventArgs e) => EngineClient.Shared.Send("pauseAll", null);
-        private void ResumeAll(object sender, RoutedEventArgs e) => EngineClient.Shared.Send("resumeAll", null);
-        private void ClearFinished(object sender, RoutedEventArgs e) => EngineClient.Shared.Send("clearFinished", null);
+        private void PauseAll(object sender, RoutedEventArgs e) => EngineClient.Shared.Send("pauseAll");
+        private void ResumeAll(object sender, RoutedEventArgs e) => EngineClient.Shared.Send("resumeAll");
+        private void ClearFinished(object sender, RoutedEventArgs e) => EngineClient.Shared.Send("clearFinished");
 
         private void OpenFolder(object sender, RoutedEventArgs e)
-            => Shell.OpenFolder(Json.Str(App.Prefs, "downloadFolder", ""));
+            => Shell.OpenFolder(Json.Str(App.Prefs, "downloadFolder"));
 
         // ------------------------------------------------------------------ row actions
 
