@@ -11,7 +11,7 @@ namespace RecDown;
 
 // 界面进程与下载引擎进程讲话。
 // 两行 JSON 一来一回：
-//   {"id": 1, "method": "upload.start", "params": {...}}
+//   {"id": 1, "method": "add", "params": {...}}
 //   {"id": 1, "result": {...}}   或   {"id": 1, "error": "..."}
 // 引擎没有 id 的行是主动通知（"event": ...），界面把它转给监听者。
 public sealed class EngineClient
@@ -230,7 +230,6 @@ public sealed class EngineException : Exception
 }
 
 internal static class EngineLog
-
 {
     static readonly object gate = new();
 

@@ -47,5 +47,5 @@ public static class Json
         => node?[key] is JsonValue v && v.TryGetValue<bool>(out var b) ? b : fallback;
 
     public static IEnumerable<JsonNode?> Arr(this JsonNode? node, string key)
-        => (node?[key] as JsonArray)?.Where(x => x != null).Select(x => x) ?? System.Array.Empty<JsonNode?>();
+        => (node?[key] as JsonArray)?.Where(x => x != null) ?? System.Array.Empty<JsonNode?>();
 }
