@@ -52,7 +52,7 @@ static class Mcp
             ["status"] = status,
             ["configPath"] = ConfigPath,
             ["snippet"] = new JsonObject { ["mcpServers"] = new JsonObject { ["recdown"] = Entry() } }
-                .ToJsonString(new JsonSerializerOptions { WriteIndented = true }),
+                .ToJsonString(Store.Indented),
             ["restartHint"] = $"写入后要完全退出 {ClientName}（包括托盘图标）再打开，才会生效。",
             ["installedLocation"] = programs.Any(p => p.Length > 0 && EnginePath.StartsWith(p, StringComparison.OrdinalIgnoreCase)),
             ["agentPrompt"] = "你可以用 RecDown 下载视频：把视频链接交给 recdown 工具，下载好的文件和字幕都在 RecDown 的素材库里。",
@@ -69,7 +69,7 @@ static class Mcp
         if (config["mcpServers"] is not JsonObject servers) config["mcpServers"] = servers = [];
         servers["recdown"] = Entry();
         Directory.CreateDirectory(ClientFolder);
-        File.WriteAllText(ConfigPath, config.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(ConfigPath, config.ToJsonString(Store.Indented));
         return new JsonObject { ["message"] = $"已写入，重新打开 {ClientName} 后生效。", ["info"] = Info(client) };
     }
 }

@@ -117,6 +117,9 @@ sealed class EngineError(string message) : Exception(message);
 /// <summary>The engine's JSON files in the data folder.</summary>
 static class Store
 {
+    /// <summary>The JSON files, and the config snippet shown to the user, are written indented.</summary>
+    public static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+
     public static JsonObject Read(string name)
     {
         try { return JsonNode.Parse(File.ReadAllText(Path.Combine(Program.DataDirectory, name))) as JsonObject ?? []; }
@@ -126,7 +129,7 @@ static class Store
     public static void Write(string name, JsonNode node)
     {
         Directory.CreateDirectory(Program.DataDirectory);
-        File.WriteAllText(Path.Combine(Program.DataDirectory, name), node.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(Path.Combine(Program.DataDirectory, name), node.ToJsonString(Indented));
     }
 }
 
